@@ -136,7 +136,7 @@ namespace ibm.pos.serviceobjects
 		private TraceLevel GetTraceLevel(int traceFlagsValue)
 		{
 			TraceLevel retval = TraceLevel.Off;
-			// Flags 2 and 3 map to Info and Warning, not in TraceLevel order, and any value
+			// Each flag from 0 to 4 gives the TraceLevel of its number, and any value
 			// outside 0 to 4 gives Off.
 			if (traceFlagsValue >= 0 && traceFlagsValue <= 4)
 			{
@@ -149,10 +149,10 @@ namespace ibm.pos.serviceobjects
 						retval = TraceLevel.Error;
 						break;
 					case 2:
-						retval = TraceLevel.Info;
+						retval = TraceLevel.Warning;
 						break;
 					case 3:
-						retval = TraceLevel.Warning;
+						retval = TraceLevel.Info;
 						break;
 					case 4:
 						retval = TraceLevel.Verbose;
@@ -259,9 +259,7 @@ namespace ibm.pos.serviceobjects
 				if (isActive())
 				{
 					DateTime now = HRDateTime.HRNow;
-					// The hh format is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00
-					// look the same.
-					string traceString = string.Format("{0} [{1}] <{2}> : {3}", now.ToString("yyyy-MM-dd hh:mm:ss.fff"), Module, methodName, message);
+					string traceString = string.Format("{0} [{1}] <{2}> : {3}", now.ToString("yyyy-MM-dd HH:mm:ss.fff"), Module, methodName, message);
 					// Only messages at or below the switch level are written; Error is the lowest
 					// and Verbose the highest.
 					if (traceLevel <= traceSwitch.Level)
