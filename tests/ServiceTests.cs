@@ -1,11 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Activation;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Security;
 using System.Text;
 using System.Threading;
 using ibm.pos.serviceobjects;
@@ -97,6 +100,20 @@ namespace POSService.Tests
 			Assert.Equal(device.FullName, proxy.ToString());
 		}
 
+		/// <summary>
+		/// A client's own object handed to a device, here to Equals, reaches the service as an ObjRef,
+		/// which the service does not deserialize.
+		/// </summary>
+		static void AssertRefusesClientObject(string url)
+		{
+			object proxy = Activator.CreateInstance(typeof(Scale), null, new object[] { new UrlAttribute(url) });
+			Assert.Throws<SecurityException>(() => proxy.Equals(new ClientObject()));
+		}
+
+		class ClientObject : MarshalByRefObject
+		{
+		}
+
 		Process StartConsole(params string[] environment)
 		{
 			var process = Start("mono", "\"" + Exe + "\" debug", environment);
@@ -121,7 +138,29 @@ namespace POSService.Tests
 				AssertActivates(device, TcpUrl);
 			}
 			AssertActivates(typeof(Scale), IpcUrl);
+			AssertRefusesClientObject(TcpUrl);
+			AssertRefusesClientObject(IpcUrl);
 			StopConsole(process);
+		}
+
+		[Fact]
+		public void ConsoleModeReportsATakenTcpPortAndReleasesTheIpcChannel()
+		{
+			var taken = new TcpListener(IPAddress.Any, 8051);
+			taken.Start();
+			try
+			{
+				var process = Start("mono", "\"" + Exe + "\" debug");
+				WaitFor(() => Output.Contains("Error:  Exception while Registering TCP/IPC Channel."), "failure reported: " + Output);
+				Exception refused = Assert.ThrowsAny<Exception>(() => AssertActivates(typeof(Scale), IpcUrl));
+				Assert.Contains("Connection refused", refused.GetBaseException().Message);
+				process.StandardInput.WriteLine();
+				Assert.True(process.WaitForExit(20000), Output);
+			}
+			finally
+			{
+				taken.Stop();
+			}
 		}
 
 		[Fact]

@@ -162,7 +162,7 @@ namespace POSService
                 {
                     System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider serverChannelSinkProvider = 
                         new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
-                    serverChannelSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+                    serverChannelSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
                     System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider clientChannelSinkProvider = 
                         new System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider();
@@ -201,11 +201,11 @@ namespace POSService
                                     ipcProps["authorizedGroup"] = "Everyone";
                                 }
                                 Console.WriteLine("getRegionaleEveryoneFromSID = {0}", ipcProps["authorizedGroup"]);
-                                ipcProps["typeFilterLevel"]= "Full";
+                                ipcProps["typeFilterLevel"]= "Low";
 
                                 System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider serverFormatSinkProvider = 
                                     new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
-                                serverFormatSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+                                serverFormatSinkProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
                                 System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider clientFormatSinkProvider = 
                                     new System.Runtime.Remoting.Channels.BinaryClientFormatterSinkProvider();
@@ -324,6 +324,13 @@ namespace POSService
                         traceLogger.Write(TraceLevel.Error, "MasterThreadStart", e.StackTrace);
                         traceLogger.Write(TraceLevel.Error, "MasterThreadStart", "Target Site: " + e.TargetSite);
                     }
+                    Console.WriteLine("Error:  Exception while Registering TCP/IPC Channel.");
+                    Console.WriteLine("Message: " + e.Message);
+                    if (theChannelIPC != null)
+                    {
+                        ChannelServices.UnregisterChannel(theChannelIPC);
+                    }
+                    DestroyJavaVM();
                     jvmThreadRunningEvent.Set();
                 }
             }
