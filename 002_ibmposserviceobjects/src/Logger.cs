@@ -82,6 +82,7 @@ namespace ibm.pos.serviceobjects
 				// environment level stands alone.
 				RegistryKey key = Registry.LocalMachine.OpenSubKey(deviceKey);
 				object traceFlags = key.GetValue(REGISTRY_KEY_TRACE_FLAG);
+				key.Close();
 				TraceLevel traceLevel = TraceLevel.Off;
 				// A missing value converts to 0 and gives Off, which leaves the environment level
 				// unchanged.
@@ -167,11 +168,12 @@ namespace ibm.pos.serviceobjects
 
 		public void ReleaseListener()
 		{
-			// The listener is only added when the level is not Off, and CreateListener turns the
-			// level Off on failure, so both are checked.
-			if (traceListener != null && traceSwitch.Level != TraceLevel.Off)
+			// The listener stays added even after a failed write turns the level Off, so only the
+			// listener is checked; closing it closes the trace file.
+			if (traceListener != null)
 			{
 				Trace.Listeners.Remove(traceListener);
+				traceListener.Close();
 			}
 		}
 
@@ -318,6 +320,7 @@ namespace ibm.pos.serviceobjects
 				if (key != null)
 				{
 					installDir = key.GetValue(REGISTRY_KEY_INSTALL_DIR);
+					key.Close();
 					if (installDir != null)
 					{
 						tracePath = installDir.ToString().EndsWith("\\")
