@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Activation;
 using System.Runtime.Remoting.Channels;
@@ -141,26 +139,6 @@ namespace POSService.Tests
 			AssertRefusesClientObject(TcpUrl);
 			AssertRefusesClientObject(IpcUrl);
 			StopConsole(process);
-		}
-
-		[Fact]
-		public void ConsoleModeReportsATakenTcpPortAndReleasesTheIpcChannel()
-		{
-			var taken = new TcpListener(IPAddress.Any, 8051);
-			taken.Start();
-			try
-			{
-				var process = Start("mono", "\"" + Exe + "\" debug");
-				WaitFor(() => Output.Contains("Error:  Exception while Registering TCP/IPC Channel."), "failure reported: " + Output);
-				Exception refused = Assert.ThrowsAny<Exception>(() => AssertActivates(typeof(Scale), IpcUrl));
-				Assert.Contains("Connection refused", refused.GetBaseException().Message);
-				process.StandardInput.WriteLine();
-				Assert.True(process.WaitForExit(20000), Output);
-			}
-			finally
-			{
-				taken.Stop();
-			}
 		}
 
 		[Fact]

@@ -324,8 +324,7 @@ namespace POSService
                         traceLogger.Write(TraceLevel.Error, "MasterThreadStart", e.StackTrace);
                         traceLogger.Write(TraceLevel.Error, "MasterThreadStart", "Target Site: " + e.TargetSite);
                     }
-                    Console.WriteLine("Error:  Exception while Registering TCP/IPC Channel.");
-                    Console.WriteLine("Message: " + e.Message);
+                    Console.WriteLine("Error:  Exception while Registering TCP/IPC Channel: " + e.Message);
                     if (theChannelIPC != null)
                     {
                         ChannelServices.UnregisterChannel(theChannelIPC);
