@@ -145,18 +145,18 @@ namespace POSService
             System.Console.WriteLine("Master thread is starting.");
             try
             {
-                System.Text.StringBuilder pathBuilder = new System.Text.StringBuilder();
-                System.Text.StringBuilder classpathBuilder = new System.Text.StringBuilder();
+                System.Text.StringBuilder classPathBuilder = new System.Text.StringBuilder();
+                System.Text.StringBuilder libraryPathBuilder = new System.Text.StringBuilder();
                 
-                pathBuilder.Append(Environment.CurrentDirectory);
-                pathBuilder.Append(";");
-                pathBuilder.Append(Environment.GetEnvironmentVariable("classpath"));
+                classPathBuilder.Append(Environment.CurrentDirectory);
+                classPathBuilder.Append(";");
+                classPathBuilder.Append(Environment.GetEnvironmentVariable("classpath"));
 
-                classpathBuilder.Append(Environment.GetEnvironmentVariable("path"));
-                classpathBuilder.Append(";");
-                classpathBuilder.Append(Environment.CurrentDirectory);
+                libraryPathBuilder.Append(Environment.GetEnvironmentVariable("path"));
+                libraryPathBuilder.Append(";");
+                libraryPathBuilder.Append(Environment.CurrentDirectory);
 
-                InitializeJVM(pathBuilder.ToString(), classpathBuilder.ToString());
+                InitializeJVM(classPathBuilder.ToString(), libraryPathBuilder.ToString());
 
                 try
                 {
