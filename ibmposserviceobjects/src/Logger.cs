@@ -83,28 +83,27 @@ namespace ibm.pos.serviceobjects
 				RegistryKey key = Registry.LocalMachine.OpenSubKey(deviceKey);
 				object traceFlags = key.GetValue(REGISTRY_KEY_TRACE_FLAG);
 				key.Close();
-				TraceLevel traceLevel = TraceLevel.Off;
 				// A missing value converts to 0 and gives Off, which leaves the environment level
 				// unchanged.
-				traceLevel = GetTraceLevel(Convert.ToInt32(traceFlags));
+				TraceLevel traceLevel = GetTraceLevel(Convert.ToInt32(traceFlags));
 				// The registry can only raise the level set from the environment, never lower it;
 				// for example, environment Error (1) plus registry Info (3) gives Info.
 				switch (traceLevel)
 				{
 					case TraceLevel.Error:
-						if (1 > (int)traceSwitch.Level)
+						if (TraceLevel.Error > traceSwitch.Level)
 						{
 							traceSwitch.Level = TraceLevel.Error;
 						}
 						break;
 					case TraceLevel.Warning:
-						if (2 > (int)traceSwitch.Level)
+						if (TraceLevel.Warning > traceSwitch.Level)
 						{
 							traceSwitch.Level = TraceLevel.Warning;
 						}
 						break;
 					case TraceLevel.Info:
-						if (3 > (int)traceSwitch.Level)
+						if (TraceLevel.Info > traceSwitch.Level)
 						{
 							traceSwitch.Level = TraceLevel.Info;
 						}
@@ -306,7 +305,7 @@ namespace ibm.pos.serviceobjects
 
 		private string GetTracePath()
 		{
-			WriteConsole(string.Format("GetTracePath --->"));
+			WriteConsole("GetTracePath --->");
 			// The install directory from the registry, if set, replaces this default; a trailing
 			// backslash is added only when missing.
 			string tracePath = TRACE_DEFAULT_PATH + TRACE_DIR;
@@ -352,7 +351,7 @@ namespace ibm.pos.serviceobjects
 				DebugException(ex, "GetTracePath", string.Empty);
 			}
 			WriteConsole(string.Format("TracePath : {0}", tracePath));
-			WriteConsole(string.Format("GetTracePath <---"));
+			WriteConsole("GetTracePath <---");
 			return tracePath;
 		}
 		#region Logger
