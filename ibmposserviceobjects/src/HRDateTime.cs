@@ -31,8 +31,7 @@ namespace ibm.pos.serviceobjects
 
 				// With no performance counter both values are 0, so this produces DateTime ticks
 				// of 0 rather than the current time.
-				DateTime dTime = new DateTime(lngTime - lngTicksOffset);
-				return dTime;
+				return new DateTime(lngTime - lngTicksOffset);
 			}
 		}
 		/// <summary>
@@ -71,7 +70,7 @@ namespace ibm.pos.serviceobjects
 				QueryPerformanceCounter(ref lngTime);	// CPU時刻の取得
 				// This converts counter ticks to 100-ns DateTime ticks; for example, at 10 MHz the
 				// divisor is 1.0, so ticks are unchanged. The float divisor limits precision.
-				retval = (long)((lngTime) / ((float)lngBaseFreq / 10000000.0));
+				retval = (long)(lngTime / ((float)lngBaseFreq / 10000000.0));
 			}
 			return retval;
 		}
